@@ -462,7 +462,7 @@ namespace EvlaVio.UI
                 var vault = sp.GetRequiredService<VaultService>();
                 return new LicenseService(
                     settingsPath,
-                    LicenseServerUrl,
+                    Environment.GetEnvironmentVariable("VAULTNX_LICENSE_SERVER") ?? LicenseServerUrl,
                     httpClient: null,
                     auditLog: (ev, detail) => vault.AuditLog(ev, detail));
             });

@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using EvlaVio.Core.Crypto;
+using EvlaVio.Core.Licensing;
 using EvlaVio.Core.Models;
 using EvlaVio.Core.Storage;
 
@@ -54,6 +55,8 @@ public sealed class VaultService : IAsyncDisposable
     public bool IsUnlocked => _dataKey is not null;
     public bool IsUnlockLockedOut => DateTime.UtcNow < _lockoutUntil;
     public TimeSpan LockoutRemaining => IsUnlockLockedOut ? _lockoutUntil - DateTime.UtcNow : TimeSpan.Zero;
+    /// <summary>When set, unlocking needs a Valid, ExpiringSoon or GracePeriod licence.</summary>
+    public LicenseService? LicenseService { get; set; }
 
     private string SettingsPath => Path.Combine(_dataFolder, "settings.json");
 
@@ -141,6 +144,8 @@ public sealed class VaultService : IAsyncDisposable
 
     public async Task<bool> UnlockWithPasswordAsync(byte[] password)
     {
+        if (LicenseService is { CurrentStatus: not (LicenseStatus.Valid or LicenseStatus.ExpiringSoon or LicenseStatus.GracePeriod) } license)
+            throw new InvalidOperationException($"The vault cannot be unlocked: the license is {license.CurrentStatus}. Activate a valid license in Settings.");
         if (IsUnlockLockedOut)
             throw new InvalidOperationException($"Too many failed attempts. Wait {LockoutRemaining.TotalSeconds:F0}s before retrying.");
         var storage = RequireStorage();
