@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using EvlaVio.Core.Auth;
 using EvlaVio.Core.Crypto;
 using EvlaVio.Core.Licensing;
 using EvlaVio.Core.Models;
@@ -211,7 +212,10 @@ public sealed class VaultService : IAsyncDisposable
         RaiseStatus("Vault locked.");
     }
 
-    /// <summary>Re-wraps the data key under the new password (no file is re-encrypted) and locks the vault.</summary>
+    /// <summary>
+    /// Re-wraps the data key under the new password (no file is re-encrypted), turns Windows Hello off
+    /// (the password it keeps is stale) and locks the vault.
+    /// </summary>
     public async Task ChangeMasterPasswordAsync(byte[] currentPassword, byte[] newPassword)
     {
         var storage = RequireStorage();
@@ -225,6 +229,7 @@ public sealed class VaultService : IAsyncDisposable
             await storage.RenameAsync(ConfigFile + ".new", ConfigFile);
         }
         finally { CryptographicOperations.ZeroMemory(key); }
+        WindowsHelloSetupService.Disable();
         AuditLog(AuditEvent.PasswordChanged, "Master password changed.");
         LockVault();
     }
@@ -419,13 +424,13 @@ public sealed class VaultService : IAsyncDisposable
 
     private async Task DownloadCoreAsync(string id, string savePath, CancellationToken ct, Action<long>? onBytes)
     {
-        var key = RequireKey();
+        RequireKey();
         VaultEntry entry;
         lock (_gate) entry = Find(id);
         try
         {
             await using var target = File.Create(savePath);
-            await ReadPayloadAsync(entry, target, key, Reporter(entry.Name, entry.Size, onBytes), ct);
+            await ReadPayloadAsync(entry, target, Reporter(entry.Name, entry.Size, onBytes), ct);
         }
         catch
         {
@@ -436,8 +441,9 @@ public sealed class VaultService : IAsyncDisposable
     }
 
     /// <summary>Decrypts a file's payload into the stream (the bundle export reads files through this).</summary>
-    internal async Task ReadPayloadAsync(VaultEntry entry, Stream target, byte[] key, Action<long>? onBytes, CancellationToken ct)
+    internal async Task ReadPayloadAsync(VaultEntry entry, Stream target, Action<long>? onBytes, CancellationToken ct)
     {
+        var key = RequireKey();
         await using var source = await RequireStorage().OpenReadAsync(PayloadPath(entry.Id));
         await ChunkedCipher.DecryptAsync(source, target, key, entry.Id, onBytes, ct);
     }
@@ -463,10 +469,9 @@ public sealed class VaultService : IAsyncDisposable
     public async Task<IntegrityReport> VerifyCryptographicIntegrityAsync(IProgress<int> progress)
     {
         var (report, files) = await CheckPayloadsAsync();
-        var key = RequireKey();
         for (int i = 0; i < files.Count; i++)
         {
-            try { await ReadPayloadAsync(files[i], Stream.Null, key, _ => _lastActivity = DateTime.UtcNow, CancellationToken.None); }
+            try { await ReadPayloadAsync(files[i], Stream.Null, null, CancellationToken.None); }
             catch (CryptographicException) { report.CorruptedFiles.Add(RelativePath(files[i], null)); }
             progress.Report((i + 1) * 100 / files.Count);
         }
