@@ -64,6 +64,17 @@ namespace EvlaVio.UI
         public static T GetService<T>() where T : notnull => _services!.GetRequiredService<T>();
         public static DiagnosticLogger Logger => _diagnosticLogger;
 
+        /// <summary>
+        /// Copies a secret (a bundle key, a recovery code); with ClipboardClear on, the clipboard is
+        /// cleared after ClipboardClearSec seconds.
+        /// </summary>
+        internal static void CopySecretToClipboard(string secret)
+        {
+            Clipboard.SetText(secret);
+            var settings = GetService<VaultService>().Settings;
+            if (settings.ClipboardClear) SecureMemory.ScheduleClipboardClear(settings.ClipboardClearSec);
+        }
+
         protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
@@ -499,10 +510,71 @@ namespace EvlaVio.UI
         public event Action? HotkeyPressed;
         public GlobalHotkeyService() { }
         public void RegisterHotkey(string binding) { }
-        public void Register(object window, IntPtr handle) { }
+        /// <summary>
+        /// Registers a system-wide hotkey such as "Ctrl+Shift+V" on the window; registering again
+        /// replaces the previous hotkey. An empty or unreadable binding only removes it.
+        /// </summary>
+        public void Register(string binding, IntPtr hwnd)
+        {
+            Release();
+            if (hwnd == IntPtr.Zero || !TryParseBinding(binding, out var modifiers, out var virtualKey)) return;
+            _source = HwndSource.FromHwnd(hwnd);
+            _source?.AddHook(WndProc);
+            if (RegisterHotKey(hwnd, HotkeyId, modifiers | ModNoRepeat, virtualKey)) _hwnd = hwnd;
+        }
         public void Register(IntPtr window, IntPtr handle) { }
         public void UnregisterAll() { }
         public void LoadBindingFromSettings(string binding) { }
-        public void Dispose() { }
+        public void Dispose() => Release();
+
+        private const int HotkeyId = 0x564E, WmHotkey = 0x0312;
+        private const uint ModAlt = 0x1, ModControl = 0x2, ModShift = 0x4, ModWin = 0x8, ModNoRepeat = 0x4000;
+        private HwndSource? _source;
+        private IntPtr _hwnd;
+
+        private void Release()
+        {
+            if (_hwnd != IntPtr.Zero) UnregisterHotKey(_hwnd, HotkeyId);
+            _hwnd = IntPtr.Zero;
+            _source?.RemoveHook(WndProc);
+            _source = null;
+        }
+
+        private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            if (msg == WmHotkey && wParam.ToInt32() == HotkeyId)
+            {
+                HotkeyPressed?.Invoke();
+                handled = true;
+            }
+            return IntPtr.Zero;
+        }
+
+        private static bool TryParseBinding(string binding, out uint modifiers, out uint virtualKey)
+        {
+            modifiers = 0;
+            virtualKey = 0;
+            foreach (var part in (binding ?? "").Split('+', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+            {
+                switch (part.ToLowerInvariant())
+                {
+                    case "ctrl" or "control": modifiers |= ModControl; break;
+                    case "alt": modifiers |= ModAlt; break;
+                    case "shift": modifiers |= ModShift; break;
+                    case "win": modifiers |= ModWin; break;
+                    default:
+                        if (!Enum.TryParse<System.Windows.Input.Key>(part, true, out var key)) return false;
+                        virtualKey = (uint)System.Windows.Input.KeyInterop.VirtualKeyFromKey(key);
+                        break;
+                }
+            }
+            return virtualKey != 0;
+        }
+
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern bool RegisterHotKey(IntPtr hWnd, int id, uint fsModifiers, uint vk);
+
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern bool UnregisterHotKey(IntPtr hWnd, int id);
     }
 }

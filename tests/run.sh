@@ -63,7 +63,8 @@ export EVLAVIO_NAS_HOST=localhost EVLAVIO_NAS_SHARE=vault EVLAVIO_NAS_GUEST_SHAR
 export EVLAVIO_NAS_USER="$NAS_USER" EVLAVIO_NAS_PASSWORD="$NAS_PASSWORD"
 export XDG_CONFIG_HOME="$tmp/home"
 
-dotnet test EvlaVio.slnx 2>&1 | tee "$tmp/test.log"
+# dotnet test alone builds only the test projects and what they reference; the app is built too.
+{ dotnet build EvlaVio.slnx && dotnet test EvlaVio.slnx --no-build; } 2>&1 | tee "$tmp/test.log"
 status=${PIPESTATUS[0]}
 count() { grep -oE "$1: +[0-9]+" "$tmp/test.log" | awk '{ n += $2 } END { print n + 0 }'; }
 passed=$(count Passed) failed=$(count Failed)
