@@ -81,7 +81,7 @@ public sealed partial class VaultSetupViewModel : BaseViewModel
             if (!_vault.VaultExists)
             {
                 if (MasterPasswordBox.Password.Length == 0 || MasterPasswordBox.Password != ConfirmPasswordBox.Password)
-                { SetError("Enter the new master password twice."); return; }
+                { StatusMessage = ""; SetError("This share holds no vault yet: enter the new master password twice."); return; }
                 StatusMessage = "Creating the vault…";
                 password = SecureMemory.CharArrayToBytes(MasterPasswordBox.Password.ToCharArray());
                 await _vault.CreateVaultAsync(password);
