@@ -280,14 +280,8 @@ public sealed class VaultService : IAsyncDisposable
         return entry.IsStarred = !entry.IsStarred;
     });
 
-    public Task<VaultEntry> CreateFolderAsync(string name, string? parentPath) => ChangeIndexAsync(entries =>
-    {
-        var parentId = ResolveFolder(parentPath);
-        name = CheckName(name, parentId, null);
-        var folder = new VaultEntry { Name = name, ParentId = parentId, IsDirectory = true, ModifiedAt = DateTime.Now };
-        entries.Add(folder);
-        return folder;
-    });
+    public Task<VaultEntry> CreateFolderAsync(string name, string? parentPath) =>
+        ChangeIndexAsync(entries => AddFolder(entries, name, ResolveFolder(parentPath)));
 
     public Task RenameEntryAsync(string id, string newName) => ChangeIndexAsync(_ =>
     {
@@ -479,13 +473,10 @@ public sealed class VaultService : IAsyncDisposable
         return report;
     }
 
-    /// <summary>Removes the index entries whose payload is missing on the NAS; returns how many.</summary>
     private async Task<(IntegrityReport Report, List<VaultEntry> Present)> CheckPayloadsAsync()
     {
         RequireKey();
-        var payloads = (await RequireStorage().ListAsync(DataFolder))
-            .Where(i => !i.IsDirectory && !i.Name.EndsWith(PartialSuffix, StringComparison.Ordinal))
-            .Select(i => i.Name).ToHashSet();
+        var payloads = await ListPayloadIdsAsync();
         var report = new IntegrityReport();
         lock (_gate)
         {
@@ -496,9 +487,16 @@ public sealed class VaultService : IAsyncDisposable
         }
     }
 
+    /// <summary>The ids whose complete payload is on the NAS (uploads still under way left out).</summary>
+    private async Task<HashSet<string>> ListPayloadIdsAsync() =>
+        (await RequireStorage().ListAsync(DataFolder))
+            .Where(i => !i.IsDirectory && !i.Name.EndsWith(PartialSuffix, StringComparison.Ordinal))
+            .Select(i => i.Name).ToHashSet();
+
+    /// <summary>Removes the index entries whose payload is missing on the NAS; returns how many.</summary>
     public async Task<int> PruneMissingEntriesAsync()
     {
-        var payloads = (await RequireStorage().ListAsync(DataFolder)).Select(i => i.Name).ToHashSet();
+        var payloads = await ListPayloadIdsAsync();
         int removed = await ChangeIndexAsync(entries => entries.RemoveAll(e => e.IsFile && !payloads.Contains(e.Id)));
         AuditLog(AuditEvent.EntriesPruned, $"{removed} index entr(ies) without payload removed.");
         return removed;
@@ -583,13 +581,15 @@ public sealed class VaultService : IAsyncDisposable
     {
         lock (_gate)
             if (FindChild(parentId, name) is { IsDirectory: true } existing) return existing.Id;
-        var folder = await ChangeIndexAsync(entries =>
-        {
-            var created = new VaultEntry { Name = CheckName(name, parentId, null), ParentId = parentId, IsDirectory = true, ModifiedAt = DateTime.Now };
-            entries.Add(created);
-            return created;
-        });
-        return folder.Id;
+        return (await ChangeIndexAsync(entries => AddFolder(entries, name, parentId))).Id;
+    }
+
+    /// <summary>Adds a new folder; runs under _gate, inside an index change.</summary>
+    private VaultEntry AddFolder(List<VaultEntry> entries, string name, string? parentId)
+    {
+        var folder = new VaultEntry { Name = CheckName(name, parentId, null), ParentId = parentId, IsDirectory = true, ModifiedAt = DateTime.Now };
+        entries.Add(folder);
+        return folder;
     }
 
     private async Task DeletePayloadAsync(string id)
