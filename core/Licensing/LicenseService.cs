@@ -38,6 +38,7 @@ public sealed class LicenseService
     private readonly HttpClient _http;
     private readonly Action<AuditEvent, string>? _auditLog;
     private string _key = "";
+    private LicenseStatus _status = LicenseStatus.NotActivated;
 
     public LicenseService(string settingsPath, string serverUrl, HttpClient? httpClient, Action<AuditEvent, string>? auditLog)
     {
@@ -48,7 +49,12 @@ public sealed class LicenseService
         _auditLog = auditLog;
     }
 
-    public LicenseStatus CurrentStatus { get; private set; } = LicenseStatus.NotActivated;
+    /// <summary>While a licence is cached, worked out from today's date each time it is read.</summary>
+    public LicenseStatus CurrentStatus
+    {
+        get => CurrentInfo is null ? _status : StatusOf(CurrentInfo);
+        private set => _status = value;
+    }
     public LicenseInfo? CurrentInfo { get; private set; }
     /// <summary>Stable for this machine and user: 64 hex characters.</summary>
     public string MachineId { get; } = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{Environment.MachineName}|{Environment.UserName}")));
@@ -97,7 +103,7 @@ public sealed class LicenseService
         Audit(AuditEvent.LicenseDeactivated, "License deactivated.");
     }
 
-    /// <summary>Asks the server for the licence's current state; false when it cannot be reached.</summary>
+    /// <summary>Asks the server for the licence's current state; false when it cannot be reached, throws when it refuses.</summary>
     public async Task<bool> RefreshAsync()
     {
         ServerReply reply;
@@ -107,12 +113,10 @@ public sealed class LicenseService
             Audit(AuditEvent.LicenseChecked, $"Refresh failed: the license server could not be reached; status stays {CurrentStatus}.");
             return false;
         }
-        if (!reply.Success) Reject("Refresh", reply);
-        else
-        {
-            await AcceptAsync(reply);
-            Audit(AuditEvent.LicenseChecked, $"License refreshed: {CurrentStatus}.");
-        }
+        if (!reply.Success)
+            throw new InvalidOperationException(Reject("Refresh", reply));
+        await AcceptAsync(reply);
+        Audit(AuditEvent.LicenseChecked, $"License refreshed: {CurrentStatus}.");
         return true;
     }
 

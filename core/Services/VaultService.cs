@@ -29,6 +29,7 @@ public sealed class VaultService : IAsyncDisposable
     private readonly Timer _autoLockTimer;
     private SmbStorage? _storage;
     private byte[]? _dataKey;
+    private CancellationTokenSource _lockCts = new();
     private List<VaultEntry> _entries = new();
     private int _failedAttempts;
     private DateTime _lockoutUntil;
@@ -197,16 +198,19 @@ public sealed class VaultService : IAsyncDisposable
         return true;
     }
 
-    /// <summary>Forgets the data key and the index. Does nothing when already locked.</summary>
+    /// <summary>Forgets the data key and the index, and cancels running transfers. Does nothing when already locked.</summary>
     public void LockVault()
     {
+        CancellationTokenSource locked;
         lock (_gate)
         {
             if (_dataKey is null) return;
             CryptographicOperations.ZeroMemory(_dataKey);
             _dataKey = null;
             _entries = new();
+            (locked, _lockCts) = (_lockCts, new());
         }
+        locked.Cancel();
         AuditLog(AuditEvent.VaultLocked, "Vault locked.");
         Raise(() => VaultLocked?.Invoke(this, EventArgs.Empty));
         RaiseStatus("Vault locked.");
@@ -391,11 +395,14 @@ public sealed class VaultService : IAsyncDisposable
         var info = new FileInfo(localPath);
         var entry = new VaultEntry { Name = name, ParentId = parentId, Size = info.Length, ModifiedAt = info.LastWriteTime, LastOpenedAt = DateTime.Now };
         var partial = PayloadPath(entry.Id) + PartialSuffix;
+        var (key, locked) = TransferKey();
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct, locked);
         try
         {
             await using (var source = File.OpenRead(localPath))
             await using (var target = await storage.CreateAsync(partial))
-                await ChunkedCipher.EncryptAsync(source, target, RequireKey(), entry.Id, Reporter(name, info.Length, onBytes), ct);
+                await ChunkedCipher.EncryptAsync(source, target, key, entry.Id, Reporter(name, info.Length, onBytes), cts.Token);
+            cts.Token.ThrowIfCancellationRequested();
             await storage.RenameAsync(partial, PayloadPath(entry.Id));
         }
         catch
@@ -404,6 +411,7 @@ public sealed class VaultService : IAsyncDisposable
             catch (Exception cleanup) { _ = _logger.LogErrorAsync($"Could not remove the partial upload {partial}: {cleanup.Message}"); }
             throw;
         }
+        finally { CryptographicOperations.ZeroMemory(key); }
 
         var replaced = await ChangeIndexAsync(entries =>
         {
@@ -437,9 +445,14 @@ public sealed class VaultService : IAsyncDisposable
     /// <summary>Decrypts a file's payload into the stream (the bundle export reads files through this).</summary>
     internal async Task ReadPayloadAsync(VaultEntry entry, Stream target, Action<long>? onBytes, CancellationToken ct)
     {
-        var key = RequireKey();
-        await using var source = await RequireStorage().OpenReadAsync(PayloadPath(entry.Id));
-        await ChunkedCipher.DecryptAsync(source, target, key, entry.Id, onBytes, ct);
+        var (key, locked) = TransferKey();
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct, locked);
+        try
+        {
+            await using var source = await RequireStorage().OpenReadAsync(PayloadPath(entry.Id));
+            await ChunkedCipher.DecryptAsync(source, target, key, entry.Id, onBytes, cts.Token);
+        }
+        finally { CryptographicOperations.ZeroMemory(key); }
     }
 
     private Action<long> Reporter(string name, long total, Action<long>? onBytes)
@@ -563,15 +576,15 @@ public sealed class VaultService : IAsyncDisposable
         await _indexLock.WaitAsync();
         try
         {
-            var key = RequireKey();
             T result;
-            List<VaultEntry> snapshot;
+            byte[] index;
             lock (_gate)
             {
+                var key = RequireKey();
                 result = change(_entries);
-                snapshot = _entries.ToList();
+                index = Cipher.Seal(key, JsonSerializer.SerializeToUtf8Bytes(_entries), IndexContext);
             }
-            await WriteIndexAsync(RequireStorage(), key, snapshot);
+            await WriteReplacingAsync(RequireStorage(), IndexFile, index);
             return result;
         }
         finally { _indexLock.Release(); }
@@ -601,6 +614,12 @@ public sealed class VaultService : IAsyncDisposable
     private static string PayloadPath(string id) => $"{DataFolder}/{id}";
 
     private SmbStorage RequireStorage() => _storage ?? throw new InvalidOperationException("Not connected to the NAS.");
+
+    /// <summary>A copy of the data key for one transfer (zero it when done) and a token that the next lock cancels.</summary>
+    private (byte[] Key, CancellationToken Locked) TransferKey()
+    {
+        lock (_gate) return (RequireKey().ToArray(), _lockCts.Token);
+    }
 
     private byte[] RequireKey()
     {

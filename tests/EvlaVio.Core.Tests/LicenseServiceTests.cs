@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using EvlaVio.Core.Licensing;
@@ -93,7 +94,8 @@ public class LicenseServiceTests(LicenseServerStandIn server) : IClassFixture<Li
         await license.LoadAsync();
         Assert.Equal(LicenseStatus.Missing, license.CurrentStatus);
 
-        Assert.True(await license.RefreshAsync());
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(license.RefreshAsync);
+        Assert.StartsWith("Refresh refused", refused.Message);
         Assert.Equal(LicenseStatus.Invalid, license.CurrentStatus);
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(license.DeactivateAsync);
         Assert.StartsWith("Deactivation refused", ex.Message);
@@ -108,6 +110,44 @@ public class LicenseServiceTests(LicenseServerStandIn server) : IClassFixture<Li
         var license = NewService(server.Url);
         await license.LoadAsync();
         Assert.Equal(LicenseStatus.Missing, license.CurrentStatus);
+    }
+
+    /// <summary>A licence server that grants every request with the expiry date the test sets.</summary>
+    private sealed class GrantingHandler : HttpMessageHandler
+    {
+        public DateTime Expiry;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = JsonContent.Create(new { success = true, customer = "Ann", expiryDate = Expiry, seats = 1 }),
+            });
+    }
+
+    [Fact]
+    public async Task StatusFollowsTheExpiryDateAndTheVaultRefusesOnceExpired()
+    {
+        await using var test = await TestVault.CreateAsync(unlock: false);
+        var grant = new GrantingHandler { Expiry = DateTime.Today.AddDays(15) };
+        var license = new LicenseService(SettingsPath, "http://license.test", new HttpClient(grant), null);
+        Assert.True((await license.ActivateAsync("KEY-1234", "Ann", "ann@example.com", "")).Success);
+        test.Vault.LicenseService = license;
+
+        foreach (var (days, status) in new[] { (15, LicenseStatus.Valid), (14, LicenseStatus.ExpiringSoon), (0, LicenseStatus.ExpiringSoon),
+                                                (-1, LicenseStatus.GracePeriod), (-7, LicenseStatus.GracePeriod) })
+        {
+            grant.Expiry = DateTime.Today.AddDays(days);
+            Assert.True(await license.RefreshAsync());
+            Assert.Equal(status, license.CurrentStatus);
+        }
+        Assert.True(await test.Vault.UnlockWithPasswordAsync(TestVault.Password));
+        test.Vault.LockVault();
+
+        grant.Expiry = DateTime.Today.AddDays(-8);
+        Assert.True(await license.RefreshAsync());
+        Assert.Equal(LicenseStatus.Expired, license.CurrentStatus);
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => test.Vault.UnlockWithPasswordAsync(TestVault.Password));
+        Assert.Contains("license", ex.Message);
     }
 
     [Fact]

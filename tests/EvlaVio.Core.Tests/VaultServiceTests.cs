@@ -89,6 +89,23 @@ public class VaultServiceTests
     }
 
     [Fact]
+    public async Task LockDuringAnUploadEndsItAsCancelled()
+    {
+        await using var test = await TestVault.CreateAsync();
+        var kept = await test.UploadAsync("kept.txt", "intact"u8.ToArray());
+        var source = Path.Combine(Temp.NewFolder(), "big.bin");
+        await File.WriteAllBytesAsync(source, RandomNumberGenerator.GetBytes(ChunkedCipher.ChunkSize * 3));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            test.Vault.UploadFileAsync(source, "/", CancellationToken.None, new SyncProgress<long>(_ => test.Vault.LockVault())));
+        Assert.Equal([kept.Id], (await test.Raw.ListAsync("data")).Select(i => i.Name));
+
+        Assert.True(await test.Vault.UnlockWithPasswordAsync(TestVault.Password));
+        Assert.Equal("kept.txt", Assert.Single(test.Vault.ListFolder(null)).Name);
+        Assert.True((await test.Vault.VerifyCryptographicIntegrityAsync(new SyncProgress<int>(_ => { }))).IsClean);
+    }
+
+    [Fact]
     public async Task FolderTransfersKeepTheTreeAndGoOnPastAFailure()
     {
         await using var test = await TestVault.CreateAsync();
