@@ -73,7 +73,8 @@ namespace EvlaVio.UI.Views
                 }
 
                 timer.Start();
-                await Task.Run(() => vault.DownloadFolderAsync("/", DestText.Text, progress, _cts.Token));
+                var dest = DestText.Text;
+                await Task.Run(() => vault.DownloadFolderAsync("/", dest, progress, _cts.Token));
                 timer.Stop();
                 Progress.Value = 100;
                 StatusText.Text = $"Recovered {progress.FilesCompleted} file(s) into {DestText.Text}." +
