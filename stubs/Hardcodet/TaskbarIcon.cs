@@ -18,12 +18,15 @@ public class TaskbarIcon : H.NotifyIcon.TaskbarIcon
         if (Visibility == System.Windows.Visibility.Visible) ForceCreate(enablesEfficiencyMode: false);
     });
 
-    public void ShowBalloonTip(string title, string message, BalloonIcon icon) =>
-        ShowNotification(title, message, icon switch
+    /// <summary>Not shown while no icon is in the tray.</summary>
+    public void ShowBalloonTip(string title, string message, BalloonIcon icon)
+    {
+        if (IsCreated) ShowNotification(title, message, icon switch
         {
             BalloonIcon.Info => NotificationIcon.Info,
             BalloonIcon.Warning => NotificationIcon.Warning,
             BalloonIcon.Error => NotificationIcon.Error,
             _ => NotificationIcon.None,
         });
+    }
 }
