@@ -95,9 +95,9 @@ namespace EvlaVio.UI
         /// <summary>Show a balloon notification in the tray.</summary>
         public void ShowBalloon(string title, string message, BalloonIcon icon = BalloonIcon.Info)
         {
-            // A blank title or the literal default name is replaced by AppName, so balloons follow
-            // the active disguise.
-            string displayTitle = string.IsNullOrWhiteSpace(title) || title == "QuaroLia"
+            // A blank title or the literal "VaultNX" that the callers pass is replaced by AppName, so
+            // balloons follow the active disguise.
+            string displayTitle = string.IsNullOrWhiteSpace(title) || title == "VaultNX"
                 ? AppName
                 : title;
 
