@@ -270,7 +270,8 @@ public sealed partial class SettingsViewModel : BaseViewModel
                 c.Host.Equals(NasHost, StringComparison.OrdinalIgnoreCase) &&
                 c.ShareName.Equals(NasShare, StringComparison.OrdinalIgnoreCase));
 
-            _vault.Settings.Connections.Add(conn);
+            // Index 0 is the connection that start-up, reconnect and this page read.
+            _vault.Settings.Connections.Insert(0, conn);
             await _vault.SaveSettingsAsync();
 
             StatusMessage = "Connection saved.";
