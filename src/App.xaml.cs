@@ -563,7 +563,9 @@ namespace EvlaVio.UI
                     case "shift": modifiers |= ModShift; break;
                     case "win": modifiers |= ModWin; break;
                     default:
-                        if (!Enum.TryParse<System.Windows.Input.Key>(part, true, out var key)) return false;
+                        // A digit is the top-row key (Key.D0-D9), not the enum value it would parse as.
+                        var name = part.Length == 1 && char.IsAsciiDigit(part[0]) ? "D" + part : part;
+                        if (!Enum.TryParse<System.Windows.Input.Key>(name, true, out var key)) return false;
                         virtualKey = (uint)System.Windows.Input.KeyInterop.VirtualKeyFromKey(key);
                         break;
                 }
