@@ -18,4 +18,5 @@ public enum AuditEvent
     LicenseActivated,
     LicenseRejected,
     LicenseDeactivated,
+    TransferCompleted,
 }

@@ -596,6 +596,8 @@ public sealed partial class VaultBrowserViewModel : BaseViewModel
             foreach (var item in ActiveTransfers.ToList())
                 try { item.ItemCts.Cancel(); } catch { }
         }
+        // A folder download or a paste runs on the shared source, not on a row of its own.
+        try { _cts.Cancel(); } catch { }
     }
 
     // ── Upload ────────────────────────────────────────────────────────────────
@@ -979,6 +981,8 @@ public sealed partial class VaultBrowserViewModel : BaseViewModel
             Refresh();
             StatusMessage = (isCut ? "Moved" : "Copied") + ": " + targetName;
         }
+        catch (OperationCanceledException) { TransferStatus = "Paste cancelled."; }
+        catch (Exception ex) { SetError(ErrorTranslator.Translate(ex)); }
         finally
         {
             IsTransferring  = false;
@@ -1200,7 +1204,7 @@ public sealed partial class VaultBrowserViewModel : BaseViewModel
         var summary = $"{operation[..1].ToUpper()}{operation[1..]} complete.\n" +
                       $"Success: {progress.FilesCompleted} files\n" +
                       $"Failed: {progress.Failures.Count} files";
-        _vault.AuditLog(AuditEvent.VaultLocked, summary.Replace("\n", " | "));
+        _vault.AuditLog(AuditEvent.TransferCompleted, summary.Replace("\n", " | "));
         
         // Record deep detailed failures in the diagnostic logger
         if (progress.Failures.Count > 0)
