@@ -314,14 +314,15 @@ namespace EvlaVio.UI
             }
         }
 
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             // Unhooked first so no lock or reconnect callback can reach the vault while it is
             // being disposed.
             UnhookSystemEvents();
 
+            // Waited for here: OnExit must not return before the cleanup below has run.
             if (_vault is not null)
-                await _vault.DisposeAsync();
+                _vault.DisposeAsync().AsTask().GetAwaiter().GetResult();
             // Skipped when services were never built, as on a second instance that shut down
             // early.
             if (_services is not null)

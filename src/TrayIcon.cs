@@ -23,6 +23,7 @@ namespace EvlaVio.UI
         private bool _disposed;
         private readonly BitmapImage? _iconLocked;
         private readonly BitmapImage? _iconUnlocked;
+        private EventHandler? _onVaultLocked, _onVaultUnlocked;
 
         private readonly string _appName;
         private readonly bool _showTrayIcon;
@@ -205,11 +206,11 @@ namespace EvlaVio.UI
         {
             // Vault events may arrive off the UI thread, so icon and title updates are marshalled
             // through the dispatcher.
-            _vault.VaultLocked += (_, _) =>
+            _vault.VaultLocked += _onVaultLocked = (_, _) =>
                 Application.Current.Dispatcher.Invoke(() =>
                     ApplyIcon(_iconLocked, $"{AppName} — Locked"));
 
-            _vault.VaultUnlocked += (_, _) =>
+            _vault.VaultUnlocked += _onVaultUnlocked = (_, _) =>
                 Application.Current.Dispatcher.Invoke(() =>
                     ApplyIcon(_iconUnlocked, $"{AppName} — Unlocked"));
         }
@@ -253,6 +254,9 @@ namespace EvlaVio.UI
             // Repeated calls are ignored, so the tray icon is disposed at most once.
             if (_disposed) return;
             _disposed = true;
+            // Detached so a disposed instance no longer updates its icon or the main window.
+            _vault.VaultLocked -= _onVaultLocked;
+            _vault.VaultUnlocked -= _onVaultUnlocked;
             _icon.Dispose();
         }
     }

@@ -267,8 +267,8 @@ public sealed partial class SettingsViewModel : BaseViewModel
 
             // Replace any existing connection to the same host and share
             _vault.Settings!.Connections.RemoveAll(c =>
-                c.Host.Equals(NasHost, StringComparison.OrdinalIgnoreCase) &&
-                c.ShareName.Equals(NasShare, StringComparison.OrdinalIgnoreCase));
+                c.Host.Equals(conn.Host, StringComparison.OrdinalIgnoreCase) &&
+                c.ShareName.Equals(conn.ShareName, StringComparison.OrdinalIgnoreCase));
 
             // Index 0 is the connection that start-up, reconnect and this page read.
             _vault.Settings.Connections.Insert(0, conn);
