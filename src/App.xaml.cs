@@ -8,7 +8,6 @@ using EvlaVio.UI.Views;
 using EvlaVio.UI.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
-using System.Windows.Interop;
 
 using System;
 using System.Linq;
@@ -248,10 +247,10 @@ namespace EvlaVio.UI
             else
             {
                 // Force settings open when the licence is expired or invalid.
-                var strt = _license.CurrentStatus;
+                var status = _license.CurrentStatus;
                 // Only these two statuses force the settings dialog; any other status skips it.
                 // Missing gets the invalid-or-tampered text.
-                if (strt is LicenseStatus.Missing or LicenseStatus.Expired)
+                if (status is LicenseStatus.Missing or LicenseStatus.Expired)
                 {
                     _mainWin.Show();
                     var licWin = new SettingsWindow(GetService<SettingsViewModel>())
@@ -259,7 +258,7 @@ namespace EvlaVio.UI
                         Owner = _mainWin
                     };
                     MessageBox.Show(
-                        strt == LicenseStatus.Expired
+                        status == LicenseStatus.Expired
                             ? "Your VaultNX license has expired.\n\nPlease renew or re-activate your license to continue using the vault."
                             : "Your VaultNX license is invalid or has been tampered with.\n\nPlease re-activate your license to continue.",
                         "VaultNX — License Required",
@@ -274,7 +273,7 @@ namespace EvlaVio.UI
             // window is shown so the user is not left with only a tray icon.
             if (startMinimized && hasConnections)
             {
-                _trayIcon.ShowBalloon("VaultNX", "Running in background. Click the tray icon to open.", Hardcodet.Wpf.TaskbarNotification.BalloonIcon.Info);
+                _trayIcon.ShowBalloon("VaultNX", "Running in background. Click the tray icon to open.", BalloonIcon.Info);
             }
             else
             {
@@ -309,7 +308,7 @@ namespace EvlaVio.UI
             {
                 // The value is copied into a local so the queued delegate uses the count as it
                 // stands now.
-                var count = pendingIncompleteCount!.Value;
+                var count = pendingIncompleteCount.Value;
                 Dispatcher.BeginInvoke(() => ShowIncompleteUploadWarning(count));
             }
         }
