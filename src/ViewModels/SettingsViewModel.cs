@@ -598,10 +598,10 @@ public sealed partial class SettingsViewModel : BaseViewModel
             // password bytes are zeroed there once the recovery file has been generated.
             string recoveryCode = await Task.Run(() =>
             {
-                var (code, salt) = VaultPasswordRecovery.GenerateRecoveryFile(pw);
-                // Only the salt is written to the chosen file. The recovery code goes back to the
-                // caller for display and is not written by this method.
-                File.WriteAllBytes(savePath, salt);
+                var (code, recoveryFile) = VaultPasswordRecovery.GenerateRecoveryFile(pw);
+                // Only the recovery file is written to the chosen path. The recovery code goes back
+                // to the caller for display and is not written by this method.
+                File.WriteAllBytes(savePath, recoveryFile);
                 CryptographicOperations.ZeroMemory(pw);
                 return code;
             });
