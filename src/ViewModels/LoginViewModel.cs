@@ -30,8 +30,7 @@ public sealed partial class LoginViewModel : BaseViewModel
     {
         // This is the only place IsWindowsHelloAvailable is set to true.
         var provider = new WindowsHelloAuthProvider();
-        var avail = await provider.IsAvailableAsync();
-        IsWindowsHelloAvailable = avail;
+        IsWindowsHelloAvailable = await provider.IsAvailableAsync();
     }
 
     [RelayCommand]

@@ -1072,8 +1072,6 @@ public sealed partial class VaultBrowserViewModel : BaseViewModel
         var filtered = _rawFolderItems.Where(e =>
             string.IsNullOrEmpty(query) || e.Name.Contains(query, System.StringComparison.OrdinalIgnoreCase));
 
-        var orderedList = new List<VaultEntry>();
-
         // "." and ".." entries are left out
         var children = filtered.Where(e => e.Name != "." && e.Name != "..").ToList();
 
@@ -1089,10 +1087,8 @@ public sealed partial class VaultBrowserViewModel : BaseViewModel
             ordered = SortEntries(children);
         }
 
-        orderedList.AddRange(ordered);
-
         Entries.Clear();
-        foreach (var e in orderedList)
+        foreach (var e in ordered)
             Entries.Add(e);
     }
 
@@ -1147,8 +1143,7 @@ public sealed partial class VaultBrowserViewModel : BaseViewModel
     /// <summary>Uploads a set of individual files to the given vault folder path.</summary>
     private async Task RunBulkUploadAsync(IEnumerable<string> filePaths, string vaultDest)
     {
-        var files = filePaths.ToArray();
-        await RunBulkUploadCoreAsync(files, vaultDest);
+        await RunBulkUploadCoreAsync(filePaths.ToArray(), vaultDest);
     }
 
     private async Task RunBulkUploadCoreAsync(string[] files, string vaultDest)
