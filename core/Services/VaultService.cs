@@ -134,7 +134,7 @@ public sealed class VaultService : IAsyncDisposable
         {
             var config = await Task.Run(() => NewConfig(password, dataKey));
             await storage.CreateFolderAsync(DataFolder);
-            await WriteIndexAsync(storage, dataKey, []);
+            await WriteReplacingAsync(storage, IndexFile, SealIndex(dataKey, []));
             await storage.WriteAllBytesAsync(ConfigFile, JsonSerializer.SerializeToUtf8Bytes(config));
         }
         finally { CryptographicOperations.ZeroMemory(dataKey); }
@@ -561,8 +561,8 @@ public sealed class VaultService : IAsyncDisposable
         throw new VaultConfigCorruptException("The vault config on the NAS is incomplete.");
     }
 
-    private static Task WriteIndexAsync(SmbStorage storage, byte[] key, List<VaultEntry> entries) =>
-        WriteReplacingAsync(storage, IndexFile, Cipher.Seal(key, JsonSerializer.SerializeToUtf8Bytes(entries), IndexContext));
+    private static byte[] SealIndex(byte[] key, List<VaultEntry> entries) =>
+        Cipher.Seal(key, JsonSerializer.SerializeToUtf8Bytes(entries), IndexContext);
 
     private static async Task WriteReplacingAsync(SmbStorage storage, string path, byte[] data)
     {
@@ -582,7 +582,7 @@ public sealed class VaultService : IAsyncDisposable
             {
                 var key = RequireKey();
                 result = change(_entries);
-                index = Cipher.Seal(key, JsonSerializer.SerializeToUtf8Bytes(_entries), IndexContext);
+                index = SealIndex(key, _entries);
             }
             await WriteReplacingAsync(RequireStorage(), IndexFile, index);
             return result;
